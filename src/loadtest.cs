@@ -23,7 +23,7 @@ public class loadtest
 		for(int i=0; i<numt; i++)
 		{
 			netw = new Network(i);
-			netw.begin("203.0.113.10");
+			netw.begin(args.Length > 1 ? args[1] : "203.0.113.10");
 			System.Threading.Thread t1 = new System.Threading.Thread(netw.run);
 			t1.Start();
 		}
