@@ -214,7 +214,7 @@ public class Network
 		{
 			if(inbf[i] == 10)
 			{
-				process_line(inbf,startpos,i-1);
+				process_line(inbf,startpos,i);
 				startpos = i+1;
 			}
 		}
