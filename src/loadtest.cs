@@ -15,8 +15,8 @@ public class loadtest
       private static void Main(string[] args)
       {
 		int numt;
-		// A value that does not parse leaves numt at 0, and no players are started.
-		int.TryParse(args[0],out numt);
+		// A missing value or one that does not parse leaves numt at 0, and no players are started.
+		int.TryParse(args.Length > 0 ? args[0] : "",out numt);
             Console.WriteLine("TEsting loadtest {0}",numt);
 
 		Network netw;
@@ -41,9 +41,10 @@ public class Network
 	private NetworkStream theStream = null;
 
 	public string gamehost = "";
-	private static Random rand = new System.Random();
+	private static Random rand = System.Random.Shared;
 	private int myid = 0;
 	private string que = "";
+	private object quelock = new object();
 
 	private float atx = 0;
 	private float atz = 0;
@@ -68,7 +69,7 @@ public class Network
 
 	public void send_que(string x)
 	{
-		lock(que) {  que += x; }
+		lock(quelock) {  que += x; }
 	}
 
 	byte [] lastbf = null;
@@ -159,7 +160,7 @@ public class Network
 		atx += (float)(rand.NextDouble()) - 0.5f;
 		atz += (float)(rand.NextDouble()) - 0.5f;
 
-		var packet = string.Format("sendmv {{\"at\":{{\"x\":{0},\"y\":0,\"z\":{1}}},\"look\":{{\"x\":0.00,\"y\":0.00,\"z\":1.00}},\"mv\":{{\"x\":0.00,\"y\":0.00}},\"pid\":\"{2}\",\"uid\":\"{2}_2\"}}\n", atx, atz, pid);
+		var packet = string.Format(System.Globalization.CultureInfo.InvariantCulture, "sendmv {{\"at\":{{\"x\":{0},\"y\":0,\"z\":{1}}},\"look\":{{\"x\":0.00,\"y\":0.00,\"z\":1.00}},\"mv\":{{\"x\":0.00,\"y\":0.00}},\"pid\":\"{2}\",\"uid\":\"{2}_2\"}}\n", atx, atz, pid);
 		send_que(packet);
 	}
 
@@ -214,7 +215,8 @@ public class Network
 		{
 			if(inbf[i] == 10)
 			{
-				process_line(inbf,startpos,i);
+				try { process_line(inbf,startpos,i); }
+				catch(Exception p) { loadtest.Log("NET: process_line {0}",p.Message); }
 				startpos = i+1;
 			}
 		}
@@ -265,7 +267,7 @@ public class Network
 
 		// Everything queued since the last call goes out in one write, and the queue is cleared
 		// even when the write fails.
-		lock(que)
+		lock(quelock)
 		{
 			if(que.Length > 0)
 			{
@@ -288,8 +290,8 @@ public class Network
 		{
 			isopen = false;
 			loadtest.Log("Closing socket {0}",whence);
-			if(mySocket.Connected) mySocket.Close();
 		}
+		if(mySocket != null) mySocket.Close();
 		mySocket = null;
 	}
 
