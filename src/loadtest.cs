@@ -317,7 +317,7 @@ public class Network
 			theStream = mySocket.GetStream();
 
 			// The greeting is queued, not written, so it is the first thing the next Update sends.
-			send_que(string.Format("player bob\n"));
+			send_que("player bob\n");
 			return true;
 		}
 		catch (Exception e)
